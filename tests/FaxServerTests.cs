@@ -21,8 +21,20 @@ public class FaxServerTests : IDisposable {
     Directory.Delete(_dir, true);
   }
 
+  private string _sent, _received;
+
   private FaxServer NewServer() {
     return new FaxServer { ServicePath = _dir };
+  }
+
+  // a started server that records the last send and receive
+  private FaxServer StartRecording(FaxReceiveFormat format) {
+    FaxServer server = NewServer();
+    server.FaxReceiveFormat = format;
+    server.FaxSendEvent += (channel, faxJob) => _sent = channel + " " + faxJob.FaxResult;
+    server.FaxReceiveEvent += e => { _received = e.ReceiveFile; return true; };
+    server.Start();
+    return server;
   }
 
   private string MakeTiff(string name, int pages, int rowsPerStrip) {
@@ -87,19 +99,24 @@ public class FaxServerTests : IDisposable {
   }
 
   [Fact]
-  public void SendAndReceive() {
+  public void Restart() {
     FaxServer server = NewServer();
-    server.FaxReceiveFormat = FaxReceiveFormat.Fax4;
-    string sent = null, received = null;
-    server.FaxSendEvent += (channel, faxJob) => sent = channel + " " + faxJob.FaxResult;
-    server.FaxReceiveEvent += e => { received = e.ReceiveFile; return true; };
     server.Start();
+    string servicePath = server.ServicePath;
+    server.Stop();
+    Assert.True(server.Start());
+    AssertModules(server);
+    Assert.Equal(servicePath, server.ServicePath);
+  }
 
+  [Fact]
+  public void SendAndReceive() {
+    FaxServer server = StartRecording(FaxReceiveFormat.Fax4);
     FaxJob job = Job(MakeTiff("send.tif", 2, 8));
     Assert.Equal(FaxResult.Success, server.SendFax(ref job, true));
-    Assert.Equal("0 Success", sent);
-    Assert.Equal(server.ServicePath, Path.GetDirectoryName(received));
-    AssertReceived(job.SendFile, received, Compression.CCITTFAX4);
+    Assert.Equal("0 Success", _sent);
+    Assert.Equal(server.ServicePath, Path.GetDirectoryName(_received));
+    AssertReceived(job.SendFile, _received, Compression.CCITTFAX4);
 
     job.DialNumber = "";
     Assert.Equal(FaxResult.InvalidNumber, server.SendFax(ref job, true));
@@ -128,20 +145,27 @@ public class FaxServerTests : IDisposable {
 
   [Fact]
   public void ReceiveSettings() {
-    FaxServer server = NewServer();
-    server.FaxReceiveFormat = FaxReceiveFormat.Fax3;
-    string received = null;
-    server.FaxReceiveEvent += e => { received = e.ReceiveFile; return true; };
-    server.Start();
-
+    FaxServer server = StartRecording(FaxReceiveFormat.Fax3);
     FaxJob job = Job(MakeTiff("fax3.tif", 1, 8));
     server.SendFax(ref job, true);
-    AssertReceived(job.SendFile, received, Compression.CCITTFAX3);
+    AssertReceived(job.SendFile, _received, Compression.CCITTFAX3);
 
-    received = null;
+    _received = null;
     server.FaxReceiveMode = FaxReceiveMode.Disabled;
     Assert.Equal(FaxResult.NoAnswer, server.SendFax(ref job, true));
-    Assert.Null(received);
+    Assert.Null(_received);
+  }
+
+  [Fact]
+  public void NativeReceive() {
+    FaxServer server = StartRecording(FaxReceiveFormat.Native);
+    FaxJob job = Job(MakeTiff("multi.tif", 2, 8));
+    server.SendFax(ref job, true);
+    AssertReceived(job.SendFile, _received, Compression.CCITTFAX4);
+
+    job = Job(MakeTiff("single.tif", 1, Rows));
+    server.SendFax(ref job, true);
+    Assert.Equal(File.ReadAllBytes(job.SendFile), File.ReadAllBytes(_received));
   }
 
   [Fact]

@@ -250,9 +250,10 @@ namespace GartaRix.FaxServer {
       // stop the driver services
       _log.Info("fax service stop requested");
 
-      // FaxChannels and FaxModules are not cleared here, so a later Start appends new entries
-      // after the old ones.
+      // FaxChannels and FaxModules are cleared so a later Start builds them anew.
       _faxDriver.Stop();
+      FaxChannels.Clear();
+      FaxModules.Clear();
       _started = false;
 
       _log.Info("fax services have been stopped");
@@ -343,9 +344,8 @@ namespace GartaRix.FaxServer {
         // subfolder is used.
         _servicePath = Path.GetTempPath();
       }
-      // The subfolder is appended on every call, so a second Start on the same instance nests
-      // another gartaRix folder.
-      _servicePath = Path.Combine(_servicePath, "gartaRix");
+      // The subfolder is appended once, so a second Start on the same instance keeps the path.
+      if (Path.GetFileName(_servicePath) != "gartaRix") _servicePath = Path.Combine(_servicePath, "gartaRix");
       Directory.CreateDirectory(_servicePath);
 
       _log.Info("workspace path: " + _servicePath);
@@ -462,10 +462,8 @@ namespace GartaRix.FaxServer {
       // With no subscriber the receive is reported as handled and no conversion is done.
       if (FaxReceiveEvent == null) return true;
 
-       if (_receiveFormat != FaxReceiveFormat.Native) {
-        // A failed conversion is only logged; subscribers still get the unconverted file.
-        ConvertImage (e.ReceiveFile);
-      }
+      // A failed conversion is only logged; subscribers still get the unconverted file.
+      ConvertImage (e.ReceiveFile);
 
       try {
         return FaxReceiveEvent.Invoke (e);
