@@ -273,7 +273,7 @@ namespace GartaRix.FaxServer {
 
         // A failure on one service is logged and the loop goes on with the next name.
         try {
-          ServiceController sc = new ServiceController(serviceName);
+          using ServiceController sc = new ServiceController(serviceName);
 
           if (sc.Status == ServiceControllerStatus.Stopped) {
             _log.Info("starting service " + serviceName);
