@@ -24,31 +24,31 @@ namespace GartaRix.Imaging {
     }
     
     public static bool IsMultiStrip (string imageFile) {
-      bool hasStrips = false;
+      bool multiStrip = false;
 
       try {
         using (Bitmap bitmap = new Bitmap (imageFile)) {
-          PropertyItem residInfo;
+          PropertyItem rowsPerStrip;
           
           int maxStripHeight = bitmap.Height;
           
           try {
-            // Tag 278 is RowsPerStrip; only its two low bytes are read.
-            residInfo = bitmap.GetPropertyItem(278);
-            maxStripHeight = (residInfo.Value[1] << 8) | residInfo.Value[0];
+            // Only the two low bytes of RowsPerStrip are read.
+            rowsPerStrip = bitmap.GetPropertyItem((int) TiffTag.ROWSPERSTRIP);
+            maxStripHeight = (rowsPerStrip.Value[1] << 8) | rowsPerStrip.Value[0];
           
           } catch {
           }
 
           // A strip shorter than the image means more than one strip; a missing tag counts as one
           // strip, and an unreadable file counts as not multi-strip.
-          hasStrips = maxStripHeight < bitmap.Height;
+          multiStrip = maxStripHeight < bitmap.Height;
         }
       
       } catch {
       }
 
-      return hasStrips;
+      return multiStrip;
     }
   }
 }
