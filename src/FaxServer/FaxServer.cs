@@ -414,7 +414,7 @@ namespace GartaRix.FaxServer {
           FaxImaging.IsMultiStrip(imageFile) == false) return false;
 
       try {
-        // replace with multistrip version
+        // replace with single-strip version
         string tempFile = imageFile + ".$$$";
 
         using (Tiff sourceTiff = Tiff.Open(imageFile, "r")) {  
@@ -425,9 +425,9 @@ namespace GartaRix.FaxServer {
           copier.m_g3opts      = 0;
 
           using (Tiff destinationTiff = Tiff.Open(tempFile, "w")) {
-            int _pageCount = sourceTiff.NumberOfDirectories();
+            int pageCount = sourceTiff.NumberOfDirectories();
 
-            for (int pageNumber = 0; pageNumber < _pageCount; pageNumber++) {
+            for (int pageNumber = 0; pageNumber < pageCount; pageNumber++) {
               
               // The page index is cast to short, so pages past 32767 cannot be selected.
               if (sourceTiff.SetDirectory((short) pageNumber)) {
